@@ -113,7 +113,8 @@ int bind(int fd, const struct sockaddr *addr, socklen_t len)
     }
     socks[fd].bitrate = recorded_bitrate(name);
     struct sockaddr_in in = { .sin_family = AF_INET, .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
-    for (int port = base_port(); port < base_port() + BUS_PORTS; port++) {
+    int base = base_port();
+    for (int port = base; port < base + BUS_PORTS; port++) {
         in.sin_port = htons(port);
         if (syscall(SYS_bind, fd, &in, sizeof in) == 0) {
             socks[fd].port = port;
@@ -143,7 +144,8 @@ static void put_on_bus(int fd, const unsigned char *frame, size_t len)
         while (clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &s->next, NULL) == EINTR) {}
 
     struct sockaddr_in to = { .sin_family = AF_INET, .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
-    for (int port = base_port(); port < base_port() + BUS_PORTS; port++) {
+    int base = base_port();
+    for (int port = base; port < base + BUS_PORTS; port++) {
         if (port == s->port) continue;
         to.sin_port = htons(port);
         syscall(SYS_sendto, fd, frame, len, 0, &to, sizeof to);
