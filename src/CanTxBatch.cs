@@ -35,17 +35,16 @@ public sealed class CanTxBatch : IDisposable
     {
         if (fd < 0) throw new ArgumentException("channel not open", nameof(fd));
         if (count < 1) throw new ArgumentOutOfRangeException(nameof(count));
-        // The 16 frame bytes copied below are measured with OffMsgIov because that constant is
-        // also 16; a longer array is truncated to 16 bytes.
-        if (frame16.Length < OffMsgIov) throw new ArgumentException("frame too small", nameof(frame16));
+        // A longer array is truncated to the 16 frame bytes.
+        if (frame16.Length < CanFrame.Size) throw new ArgumentException("frame too small", nameof(frame16));
         _fd = fd;
         _count = count;
-        _frame = Marshal.AllocHGlobal(OffMsgIov);
-        Marshal.Copy(frame16, 0, _frame, OffMsgIov);
+        _frame = Marshal.AllocHGlobal(CanFrame.Size);
+        Marshal.Copy(frame16, 0, _frame, CanFrame.Size);
         _iov = Marshal.AllocHGlobal(IntPtr.Size * 2);
         // The iovec is {base, len}: one pointer to the copied frame and a length of 16.
         Marshal.WriteIntPtr(_iov, 0, _frame);
-        Marshal.WriteIntPtr(_iov, IntPtr.Size, (nint)OffMsgIov);
+        Marshal.WriteIntPtr(_iov, IntPtr.Size, CanFrame.Size);
         _mmsg = Marshal.AllocHGlobal(MmsghdrSize * count);
         // Zeroing every mmsghdr leaves msg_name, control and flags null/zero, so only the iov
         // fields below need to be set.
@@ -56,7 +55,7 @@ public sealed class CanTxBatch : IDisposable
             // the same frame bytes.
             nint msghdr = _mmsg + i * MmsghdrSize;
             Marshal.WriteIntPtr(msghdr, OffMsgIov, _iov);
-            Marshal.WriteIntPtr(msghdr, OffMsgIovlen, (nint)1);
+            Marshal.WriteIntPtr(msghdr, OffMsgIovlen, 1);
         }
     }
 
