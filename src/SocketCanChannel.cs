@@ -99,8 +99,7 @@ public sealed class SocketCanChannel : ICanChannel
         if (_wantErrorFrames)
         {
             // Pass all error classes.
-            uint mask = CanFrame.CAN_ERR_MASK;
-            var maskBytes = BitConverter.GetBytes(mask);
+            var maskBytes = BitConverter.GetBytes(CanFrame.CAN_ERR_MASK);
             // The setsockopt result is not checked; if it fails, error frames are simply not
             // delivered.
             setsockopt(_fd, SOL_CAN_RAW, CAN_RAW_ERR_FILTER, maskBytes, maskBytes.Length);
