@@ -85,6 +85,12 @@ int socket(int domain, int type, int protocol)
     if (domain != PF_CAN_) return syscall(SYS_socket, domain, type, protocol);
     int fd = syscall(SYS_socket, AF_INET, SOCK_DGRAM, 0);
     if (fd >= 0 && fd < MAX_FD) socks[fd] = (struct can_sock){ .is_can = 1 };
+    /* A queue of some ten thousand frames (the default holds 256, about 50 ms at 500 kbit/s), so
+       that a reader held up for a moment on a busy machine loses none. Only root may go
+       above rmem_max; anyone else gets it capped there. */
+    int queue = 1 << 22;
+    if (fd >= 0 && syscall(SYS_setsockopt, fd, SOL_SOCKET, SO_RCVBUFFORCE, &queue, sizeof queue) < 0)
+        syscall(SYS_setsockopt, fd, SOL_SOCKET, SO_RCVBUF, &queue, sizeof queue);
     return fd;
 }
 
